@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace PABCSystem_implementation______
+{
+	///<summary>
+	///Collection helpers the engine calls
+	///</summary>
+	public static class PABCSystem_implementation______
+	{
+		public static void arg<T>(ref HashSet<T> set, T item) => set.Add(item);
+		
+		public static void arg<T>(this List<T> list, T item) => list.Add(item);
+		
+		public static void RemoveLast<T>(this List<T> list) => list.RemoveAt(list.Count - 1);
+	}
+}
