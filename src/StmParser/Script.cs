@@ -65,7 +65,7 @@ namespace StmParser {
 		internal static string CombinePaths(string p1, string p2) {
 			string res = "";
             
-			while(p2.StartsWith("..\\")) {
+			while(p2.StartsWith(".." + Path.DirectorySeparatorChar)) {
 				p1 = Path.GetDirectoryName(p1);
 				p2 = p2.Remove(0, 3);
 			}
@@ -79,10 +79,10 @@ namespace StmParser {
 
 			var res_arr = new StringBuilder();
 
-			var d1 = p1.Split('\\'); var d2 = p2.Split('\\');
+			var d1 = p1.Split(Path.DirectorySeparatorChar); var d2 = p2.Split(Path.DirectorySeparatorChar);
 			var i = d1.Zip(d2, Tuple.Create).TakeWhile(t => t.Item1 == t.Item2).Count();
-			for (var j = d1.Length - i; j >= 1; --j) res_arr.Append("..\\");
-			foreach (var s in d2.Skip(i)) { res_arr.Append(s); res_arr.Append("\\"); }
+			for (var j = d1.Length - i; j >= 1; --j) res_arr.Append(".." + Path.DirectorySeparatorChar);
+			foreach (var s in d2.Skip(i)) { res_arr.Append(s); res_arr.Append(Path.DirectorySeparatorChar); }
 			--res_arr.Length;
 			res = res_arr.ToString();
            
@@ -322,7 +322,7 @@ namespace StmParser {
 					}
 				}
 
-				if(!settings.lib_mode) {
+				if(!settings.lib_mode && !modified) {
 					if(!used_stms.Any(a => a.GetAllFRefs().Any(d => d is DynamicStmBlockRef))) {
 						foreach(var p in Blocks.ToList()) {
 							if(!used_stms.Contains(p.Value)) Blocks.Remove(p.Key);
@@ -361,7 +361,7 @@ namespace StmParser {
 
 						var e_lost = false;
 						if(a.next == null) {
-							e_lost = a.stms.LastOrDefault() is IJumpCallOper && !stomped;
+							e_lost = !(a.stms.LastOrDefault() is OperHalt) && !stomped;
 						} else {
 							var check_cyc = new HashSet<StmBase>(a.stms);
 							foreach(var s in a.next.EnumrNextStms()) {
@@ -474,7 +474,7 @@ namespace StmParser {
 				} while(!no_files);
 			}
 
-			var name = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf('\\') + 1);
+			var name = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 			bw.Write(!name.Contains("#") ? name : name.Remove(name.IndexOf('#')));
 			bw.Write(start_pos_def);
 
@@ -554,7 +554,7 @@ namespace StmParser {
 
 		internal void LoadContent(string virtual_path, BinaryReader br) {
 			var old_start_name = br.ReadString();
-			var start_name = virtual_path.Split('\\').Last();
+			var start_name = virtual_path.Split(Path.DirectorySeparatorChar).Last();
 
 			var file_name = Path.GetDirectoryName(virtual_path);
 

@@ -20,7 +20,31 @@ namespace StmParser
         ///<summary>
         ///Инициируемое чтение/запись (initialized-only access)
         ///</summary>
-        init_only
+        init_only,
+
+        ///<summary>
+        ///Чтение/запись (read-write access)
+        ///</summary>
+        write_only
+    }
+
+    ///<summary>
+    ///Вызывается по окончании выполнения скрипта
+    ///</summary>
+    public delegate void StopCallback();
+
+    ///<summary>
+    ///Буфер вывода (для будущего)
+    ///</summary>
+    public sealed class OutputBuffer
+    {
+    }
+
+    ///<summary>
+    ///Набор приостановленных вызовов (для будущего)
+    ///</summary>
+    public sealed class SuspendedCallSet
+    {
     }
 	
 	#endregion
@@ -55,6 +79,27 @@ namespace StmParser
         ///Возвращает ссылки на блоки, к которым производится доступ из данного блока
         ///</summary>
         System.Collections.Generic.IEnumerable<StmBlockRef> GetRefs(); 
+    }
+
+    ///<summary>
+    ///Оператор вызова: блок разделяется после него
+    ///</summary>
+    public interface ICallOper
+    {
+    }
+
+    ///<summary>
+    ///Оператор, выбирающий следующий блок
+    ///</summary>
+    public interface IJumpCallOper
+    {
+    }
+
+    ///<summary>
+    ///Оператор, после которого остаток блока недостижим
+    ///</summary>
+    public interface IContextJumpOper
+    {
     }
 
 }

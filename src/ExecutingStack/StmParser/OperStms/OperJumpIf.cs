@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using static StmParser_implementation______.StmParser_implementation______;
 
 namespace StmParser
 {

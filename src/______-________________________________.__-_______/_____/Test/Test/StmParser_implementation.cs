@@ -137,8 +137,9 @@ namespace StmParser_implementation______
                                     stm_lst.RemoveRange(st_ind_stm, stm_lst.Count - st_ind_stm);
                                     stm_lst.arg(last_cc);
                                     ind_lst[ind - 1]++;
+                                    org_bl.next = bl_cpy.next;
+                                    return GBCResT.GBCR_found_loop;
                 }
-                                break;
                             default:
                                 break;
                         }
