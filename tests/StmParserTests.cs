@@ -90,6 +90,13 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ComputedCallReturnsToItsCaller()
+		{
+			var scr = Load("GetKeyTrigger 65 k", "Call \"#s\"+k", "GetKeyTrigger r*300 t", "#s0", "r=1", "Return");
+			Assert.EndsWith("300", Assert.Throws<InvalidKeyCodeException>(() => scr.Execute()).Message);
+		}
+
+		[Fact]
 		public void OtherFilesAreReadWhenReferenced()
 		{
 			var dir = NewDir();

@@ -147,6 +147,11 @@ namespace StmParser_implementation______
                     else
                     {
                         ind_lst.Add(stm_lst.Count);
+                        if (stm_lst[stm_lst.Count - 1] is ICallOper)
+                        {
+                            org_bl.next = bl_cpy.next;
+                            return GBCResT.GBCR_found_loop;
+                        }
                         if (stm_lst[stm_lst.Count - 1] is IJumpCallOper)
                             return GBCResT.GBCR_nonconst_context_jump;
                     }
