@@ -111,6 +111,15 @@ namespace Tests
 			Assert.Throws<RefFileNotFound>(() => new Script(Path.Combine(dir, "bad.sac"), Ep()));
 		}
 
+		[Fact]
+		public void StatementsAfterAKeptCallMayReadAnotherFile()
+		{
+			var dir = NewDir();
+			Write(dir, "lib/other.sac", "JumpIf n = 3 \"../main.sac#ok\" \"../main.sac#bad\"");
+			RunsToOk(new Script(Write(dir, "main.sac", "Call \"#c\"", "Jump \"lib/other.sac\"",
+				"#c", "n=n+1", "JumpIf n < 3 \"#c\" \"#d\"", "#d", "Return", OkBad), Ep()));
+		}
+
 		[Theory]
 		[InlineData(1, "#k1")]
 		[InlineData(0, "#k0")]

@@ -320,6 +320,8 @@ namespace StmParser {
 							todo_forced_jump_removal.Add(b);
 						todo_forced_jump_removal.Add(cur_block.next);
 					}
+					if(cur_block.next != null && cur_block.next.lbl == "") todo_forced_jump_removal.Add(cur_block.next);
+					if(cur_block.lbl == "") cur_block.Seal();
 				}
 
 				if(!settings.lib_mode && !modified) {
