@@ -155,6 +155,9 @@ namespace Tests
 			Assert.DoesNotContain("WW", scr.ToString());
 			RunsToOk(scr);
 			Assert.Throws<CannotOverrideConstException>(() => Load("WW=5"));
+			// after a call: in the block the call continues into
+			RunsToOk(Load("Call \"#s\"", "JumpIf WW = " + w + " \"#ok\" \"#bad\"", "#s", "Return"));
+			Assert.Throws<CannotOverrideConstException>(() => Load("Call \"#s\"", "WW=5", "#s", "Return"));
 
 			scr = Load("GetKeyTrigger 65 ro");
 			scr.AddSngDef("ro", true, null, VarAccessT.read_only, "other.sac");

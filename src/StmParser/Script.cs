@@ -216,7 +216,8 @@ namespace StmParser {
 		}
 
 		public void AllCheckSngDef() {
-			foreach(var b in Blocks.Values)
+			foreach(var bl in Blocks.Values)
+				for(var b = bl; b != null && (b == bl || b.lbl == ""); b = b.next != b ? b.next : null) // and the unlabeled blocks its calls continue into
 				foreach(var c in b.stms) c.CheckSngDef();
 		}
 
@@ -251,7 +252,8 @@ namespace StmParser {
 			var forced_jump_removal = false;
 			var remove_unused_for_framework = true;
 
-			foreach(var b in Blocks.Values) {
+			foreach(var bl in Blocks.Values)
+			for(var b = bl; b != null && (b == bl || b.lbl == ""); b = b.next != b ? b.next : null) { // and the unlabeled blocks its calls continue into
 				foreach(var stm in b.stms) {
 					var exs = stm.GetAllExprs();
 					foreach(var e in exs) ReplaceAllConstsFor(e);
