@@ -116,7 +116,6 @@ namespace StmParser
 				var id = br.ReadInt32();
 				if(id != -1) next = id >= 0 && id < bls.Length ? bls[id] : throw new InvalidStmBlIdException(id, bls.Length);
 			}
-			Seal();
 		}
 
 		#endregion
