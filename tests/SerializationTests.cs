@@ -34,11 +34,13 @@ namespace Tests
 		[InlineData("n=0", "Call \"#count\"", "JumpIf n*10+r = 36 \"#ok\" \"#bad\"", "#count", "n=n+1", "JumpIf n < 3 \"#count\" \"#done\"", "#done", "r=n*2", "Return")]
 		[InlineData("m=0", "Call \"lib/other.sac#f\"", "Jump \"lib/other.sac\"")]
 		[InlineData("GetKeyTrigger 65 k", "Jump \"#k\"+k", "#k0", "Jump \"#bad\"", "#k1", "GetMousePos x y", "JumpIf x+y = 30 \"#ok\" \"#bad\"")]
+		[InlineData("Jump \"lib/keys.sac#f\"", "#k1", "Jump \"#bad\"")]
 		public void StreamRoundTripKeepsTextAndResult(params string[] lines)
 		{
 			var dir = NewDir();
 			Write(dir, "lib/other.sac", "JumpIf m = 5 \"#ok\" \"#no\"", "#ok", "Halt", "#no", "Jump \"../main.sac#bad\"",
 				"#f", "m=m+1", "JumpIf m < 5 \"#f\" \"#fe\"", "#fe", "Return");
+			Write(dir, "lib/keys.sac", "#f", "GetKeyTrigger 65 k", "Jump \"#k\"+k", "#k1", "Halt", "#k0", "Jump \"../main.sac#bad\"");
 			var path = Write(dir, "main.sac", lines.Concat(new[] { OkBad }).ToArray());
 			var scr = new Script(path, Ep());
 			var ms = new MemoryStream();

@@ -561,6 +561,7 @@ namespace StmParser {
 			var start_name = virtual_path.Split(Path.DirectorySeparatorChar).Last();
 
 			var file_name = Path.GetDirectoryName(virtual_path);
+			Func<string, string> load_path = f => CombinePaths(file_name, f == old_start_name ? start_name : f);
 
 			start_pos_def = br.ReadBoolean() || start_pos_def;
 
@@ -597,17 +598,14 @@ namespace StmParser {
 			}
 
 			for(int q = 1, q_to = br.ReadInt32(); q <= q_to; ++q) {
-				var fname = br.ReadString();
-				if(fname == old_start_name) fname = start_name;
-
-				fname = CombinePaths(file_name, fname);
+				var fname = load_path(br.ReadString());
 
 				var total_blocks = br.ReadInt32();
 				for(int i = 1, _to = total_blocks; i <= _to; ++i) {
 					var index = br.ReadInt32();
 					blocks[index].fname = fname;
 					blocks[index].lbl = "#" + br.ReadString();
-					blocks[index].Load(br, blocks);
+					blocks[index].Load(br, blocks, load_path);
 				}
 			}
 

@@ -93,6 +93,7 @@ namespace StmParser
 		{
 			bw.Write(stms.Count);
 			foreach(var s in stms) s.Save(bw);
+			foreach(var r in GetAllFRefs().OfType<DynamicStmBlockRef>()) bw.Write(Script.GetRelativePath(scr.main_path, r.fname));
 			var cont = next != null && next.lbl == "";
 			bw.Write(cont);
 			if(cont) next.Save(bw);
@@ -100,7 +101,7 @@ namespace StmParser
 			else bw.Write(-1);
 		}
 
-		public void Load(BinaryReader br, StmBlock[] bls)
+		public void Load(BinaryReader br, StmBlock[] bls, Func<string, string> load_path)
 		{
 			for(int i = 1, _to = br.ReadInt32(); i <= _to; ++i) {
 				var stm = StmBase.Load(br, bls);
@@ -108,10 +109,10 @@ namespace StmParser
 				stm.scr = scr;
 				stms.Add(stm);
 			}
-			foreach(var r in GetAllFRefs().OfType<DynamicStmBlockRef>()) r.fname = fname;
+			foreach(var r in GetAllFRefs().OfType<DynamicStmBlockRef>()) r.fname = load_path(br.ReadString());
 			if(br.ReadBoolean()) {
 				next = new StmBlock(scr) { fname = fname };
-				next.Load(br, bls);
+				next.Load(br, bls, load_path);
 			} else {
 				var id = br.ReadInt32();
 				if(id != -1) next = id >= 0 && id < bls.Length ? bls[id] : throw new InvalidStmBlIdException(id, bls.Length);
