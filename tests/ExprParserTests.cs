@@ -48,6 +48,8 @@ namespace Tests
 		[InlineData("x+1+2", 1, 4.0)]
 		[InlineData("x+1+\"a\"+2", 0.5, "1.5a2")]
 		[InlineData("x+\"a\"", null, "a")]
+		[InlineData("1-2+\"a\"", null, "-1a")]
+		[InlineData("x-1+\"a\"+x", 3, "2a3")]
 		public void PlusJoinsLeftToRight(string text, object x, object expected)
 		{
 			Assert.Equal(expected, Calc(W(text), "x", x));

@@ -67,7 +67,16 @@ namespace ExprParser
 			for (;;)
 			{
 				if (Eat(signs[0]))
-					pos.Add(operand());
+				{
+					var a = operand();
+					// a string joins the difference so far: left to right
+					if (neg.Count > 0 && a.GetResType() == typeof(string))
+					{
+						pos = new List<OptExprBase> { OptExprBase.Make(op, pos.ToArray(), neg.ToArray()) };
+						neg.Clear();
+					}
+					pos.Add(a);
+				}
 				else if (Eat(signs[1]))
 					neg.Add(operand());
 				else
