@@ -89,6 +89,14 @@ namespace Tests
 			bw.Write(5);
 			ms.Position = 0;
 			Assert.Throws<InvalidStmBlIdException>(() => Script.LoadNew(Path.Combine(NewDir(), "main.sac"), ms, Ep()));
+
+			// a branch read as id -1 (no block) is saved as -1 again, and ends the run
+			scr = Load("GetKeyTrigger 65 k", "JumpIf k = 1 \"#ok\" \"#bad\"");
+			scr.Blocks.Values.SelectMany(b => b.stms).OfType<OperJumpIf>().Single().CalledBlock2 = new StaticStmBlockRef(null);
+			ms = new MemoryStream();
+			scr.Serialize(ms);
+			ms.Position = 0;
+			RunsToOk(Script.LoadNew(scr.read_start_lbl_name, ms, Ep()));
 		}
 	}
 }

@@ -164,6 +164,8 @@ namespace Tests
 			Assert.Throws<CannotOverrideReadonlyException>(() => scr.AllCheckSngDef());
 			scr.AddSngDef("v", true, null, VarAccessT.write_only, null);
 			Assert.Throws<ConflictingVarTypesException>(() => scr.AddSngDef("v", false, null, VarAccessT.write_only, null));
+			scr.AddSngDef("n", false, null, VarAccessT.init_only, null);
+			scr.AddSngDef("n", false, null, VarAccessT.init_only, null);
 		}
 
 		[Theory]

@@ -206,7 +206,7 @@ namespace StmParser {
 
 			if(Access == VarAccessT.init_only) {
 				if((SngDefNums.ContainsKey(vname) || same_type_err || SngDefStrs.ContainsKey(vname))
-				   || (SngDefConsts.ContainsKey(vname) && !SngDefConsts[vname].Equals(val))) throw new CannotOverrideConstException(null);
+				   || (SngDefConsts.ContainsKey(vname) && !Equals(SngDefConsts[vname], val))) throw new CannotOverrideConstException(null);
 				SngDefConsts[vname] = val;
 			} else {
 				if(SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);

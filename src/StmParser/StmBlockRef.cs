@@ -72,7 +72,8 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			bw.Write(true);
-			bl.SaveId(bw);
+			if(bl != null) bl.SaveId(bw);
+			else bw.Write(-1);
 		}
 
 		public override string ToString()
