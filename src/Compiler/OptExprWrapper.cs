@@ -396,7 +396,7 @@ namespace ExprParser
 				
 				if (!numNames.Contains(objName) && !strNames.Contains(objName))
 				{
-					PABCSystem_implementation______.PABCSystem_implementation______.arg(ref objNames, objName);
+					objNames.Add(objName);
 				}
 			}
 			

@@ -7,10 +7,6 @@ namespace PABCSystem_implementation______
 	///</summary>
 	public static class PABCSystem_implementation______
 	{
-		public static void arg<T>(ref HashSet<T> set, T item) => set.Add(item);
-		
-		public static void arg<T>(this List<T> list, T item) => list.Add(item);
-		
 		public static void RemoveLast<T>(this List<T> list) => list.RemoveAt(list.Count - 1);
 	}
 }

@@ -37,7 +37,7 @@ namespace StmParser_implementation______
                     if(_ref.bl.stms.LastOrDefault() is IFileRefStm StmF)
                     {
                         prev_bls = prev_bls.ToList();
-                        prev_bls.arg(_ref.bl);
+                        prev_bls.Add(_ref.bl);
                         foreach(var b in StmF.GetRefs())
                         res = res && res && GCheckCanUnwrapJumpCall_If(prev_bls, b);
                     }
@@ -91,7 +91,7 @@ namespace StmParser_implementation______
 
                     if (stm is OperHalt)
                     {
-                        stm_lst.arg(stm);
+                        stm_lst.Add(stm);
                         return GBCResT.GBCR_context_halt;
                     }
 
@@ -103,7 +103,7 @@ namespace StmParser_implementation______
                     if (EO_o != null)
                     {
 
-                        stm_lst.arg(EO_o);
+                        stm_lst.Add(EO_o);
                         EO_o.bl = org_bl;
                     }
                 }
@@ -135,7 +135,7 @@ namespace StmParser_implementation______
 
                                     var st_ind_stm = ind_lst[ind - 1];
                                     stm_lst.RemoveRange(st_ind_stm, stm_lst.Count - st_ind_stm);
-                                    stm_lst.arg(last_cc);
+                                    stm_lst.Add(last_cc);
                                     ind_lst[ind - 1]++;
                                     org_bl.next = bl_cpy.next;
                                     return GBCResT.GBCR_found_loop;
