@@ -1,3 +1,4 @@
+// Stand-in for the PascalABC.NET runtime (PABCSystem): only the routines this project calls.
 using System;
 using System.Linq;
 
