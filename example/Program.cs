@@ -17,7 +17,7 @@ namespace Example
 			StmParser_implementation______.StmParser_implementation______.LoadParsingLocale();
 
 			var ep = new MiscData.ExecParams();
-			ep.hg();
+			ep.SetDefaults();
 			// off Windows the keyboard and mouse come from the SuppressedIOData stand-in
 			ep.SupprIO = Environment.OSVersion.Platform != PlatformID.Win32NT;
 			try {

@@ -34,7 +34,7 @@ namespace Tests
 		internal static MiscData.ExecParams Ep()
 		{
 			var res = new MiscData.ExecParams();
-			res.hg();
+			res.SetDefaults();
 			res.SupprIO = true;
 			return res;
 		}

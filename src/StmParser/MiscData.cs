@@ -9,7 +9,7 @@ namespace MiscData
 		public bool lib_mode;
 		public int max_block_size;
 
-		public void hg()
+		public void SetDefaults()
 		{
 			SupprIO = false;
 			lib_mode = false;

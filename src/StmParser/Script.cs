@@ -51,7 +51,7 @@ namespace StmParser {
 			if(string.IsNullOrEmpty(main_path)) main_path = "";
 			start_pos_def = false;
 
-            settings.hg();
+            settings.SetDefaults();
             
 			LoadedFiles = new HashSet<string>();
 			Blocks = new Dictionary<string,StmBlock>();
