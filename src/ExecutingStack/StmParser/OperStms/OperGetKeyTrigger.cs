@@ -87,18 +87,12 @@ namespace StmParser
 
         public override StmBase Optimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var st = this;
-            var nkk = KeyCode.Optimize(nvn, svn);
-            var stm = st.Simplify(nkk, nvn, svn, null);
-            return stm;
+            return Simplify(KeyCode.Optimize(nvn, svn), nvn, svn, null);
         }
 
         public override StmBase FinalOptimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var st = this;
-            var nkk = KeyCode.FinalOptimize(nvn, svn, ovn);
-            var stm = st.Simplify(nkk, nvn, svn, ovn);
-            return stm;
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn), nvn, svn, ovn);
         }
 
         public override IEnumerable<OptExprWrapper> GetAllExprs()

@@ -51,28 +51,23 @@ namespace StmParser
 
         public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            StmBase stm = this;
             nvn.Add(x);
             svn.Remove(x);
             if (ovn != null) ovn.Remove(x);
             nvn.Add(y);
             svn.Remove(y);
             if (ovn != null) ovn.Remove(y);
-            return stm;
+            return this;
         }
 
         public override StmBase Optimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var st = this;
-            var stm = st.Simplify(nvn, svn, null);
-            return stm;
+            return Simplify(nvn, svn, null);
         }
 
         public override StmBase FinalOptimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var st = this;
-            var stm = st.Simplify(nvn, svn, ovn);
-            return stm;
+            return Simplify(nvn, svn, ovn);
         }
 
         public override bool DoesRewriteVar(string vn)

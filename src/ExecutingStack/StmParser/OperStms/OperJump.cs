@@ -53,8 +53,7 @@ namespace StmParser
 
         public override StmBase Copy(StmBlock container)
         {
-            StmBase stm = new OperJump(CalledBlock, container);
-            return stm;
+            return new OperJump(CalledBlock, container);
         }
 
         public override bool IsSame(StmBase stm)
@@ -80,18 +79,12 @@ namespace StmParser
 
         public override StmBase Optimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var st = this;
-            var nCalledBlock = CalledBlock.Optimize(scr, nvn, svn);
-            var stm = st.Simplify(nCalledBlock);
-            return stm;
+            return Simplify(CalledBlock.Optimize(scr, nvn, svn));
         }
 
         public override StmBase FinalOptimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var st = this;
-            var nCalledBlock = CalledBlock.FinalOptimize(scr, nvn, svn, ovn);
-            var stm = st.Simplify(nCalledBlock);
-            return stm;
+            return Simplify(CalledBlock.FinalOptimize(scr, nvn, svn, ovn));
         }
 
         public override IEnumerable<OptExprWrapper> GetAllExprs()

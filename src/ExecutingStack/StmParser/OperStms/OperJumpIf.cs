@@ -29,10 +29,9 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var st = this;
             var o1 = LeftExpr.Calc(ec.nvs, ec.svs);
             var o2 = RightExpr.Calc(ec.nvs, ec.svs);
-            ec.next = !st.comp_obj(o1, o2) ? CalledBlock2.GetBlock(ec.scr) : CalledBlock1.GetBlock(ec.scr);
+            ec.next = !comp_obj(o1, o2) ? CalledBlock2.GetBlock(ec.scr) : CalledBlock1.GetBlock(ec.scr);
         }
 
         #endregion
@@ -78,8 +77,7 @@ namespace StmParser
 
         public override StmBase Copy(StmBlock container)
         {
-            StmBase stm = new OperJumpIf(LeftExpr.Copy(), RightExpr.Copy(), compr, CalledBlock1, CalledBlock2, container);
-            return stm;
+            return new OperJumpIf(LeftExpr.Copy(), RightExpr.Copy(), compr, CalledBlock1, CalledBlock2, container);
         }
 
         public override bool IsSame(StmBase stm)
@@ -121,20 +119,18 @@ namespace StmParser
 
         public bool CheckCanUnwrapJumpCall_If(List<StmBlock> prev_bls, StmBlockRef _ref)
         {
-            var r = GCheckCanUnwrapJumpCall_If(prev_bls.ToList(), _ref);
-            return r;
+            return GCheckCanUnwrapJumpCall_If(prev_bls.ToList(), _ref);
         }
 
         public StmBase Simplify(List<StmBlock> prev_bls, OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            var st = this;
             StmBase stm;
             var o1 = ne1.GetMain();
             var o2 = ne2.GetMain();
             var b = o1 is IOptLiteralExpr && o2 is IOptLiteralExpr;
             var _ref = b ?
-                (!st.comp_obj(o1.GetRes(), o2.GetRes()) ? nCalledBlock2 : nCalledBlock1) : null;
-            if (b && st.CheckCanUnwrapJumpCall_If(prev_bls, _ref))
+                (!comp_obj(o1.GetRes(), o2.GetRes()) ? nCalledBlock2 : nCalledBlock1) : null;
+            if (b && CheckCanUnwrapJumpCall_If(prev_bls, _ref))
             {
                 stm = optf(new OperJump(_ref, bl));
             }
@@ -145,34 +141,30 @@ namespace StmParser
 
         public override StmBase Optimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var st = this;
             StmBase Simplify(List<StmBlock> nprev_bls, OptExprWrapper ne11, OptExprWrapper ne22, StmBlockRef nCalledBlock11, StmBlockRef nCalledBlock22)
             {
-                return st.Simplify(nprev_bls, ne11, ne22, nCalledBlock11, nCalledBlock22, (StmBase s) => s.Optimize(prev_bls, nvn, svn));
+                return this.Simplify(nprev_bls, ne11, ne22, nCalledBlock11, nCalledBlock22, (StmBase s) => s.Optimize(prev_bls, nvn, svn));
             }
-            var stm = Simplify(prev_bls,
+            return Simplify(prev_bls,
                 LeftExpr.Optimize(nvn, svn),
                 RightExpr.Optimize(nvn, svn),
                 CalledBlock1.Optimize(scr, nvn, svn),
                 CalledBlock2.Optimize(scr, nvn, svn)
                 );
-            return stm;
         }
 
         public override StmBase FinalOptimize(List<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var st = this;
             StmBase Simplify(List<StmBlock> nprev_bls, OptExprWrapper ne11, OptExprWrapper ne22, StmBlockRef nCalledBlock11, StmBlockRef nCalledBlock22)
             {
-                return st.Simplify(nprev_bls, ne11, ne22, nCalledBlock11, nCalledBlock22, (StmBase s) => s.FinalOptimize(prev_bls, nvn, svn, ovn));
+                return this.Simplify(nprev_bls, ne11, ne22, nCalledBlock11, nCalledBlock22, (StmBase s) => s.FinalOptimize(prev_bls, nvn, svn, ovn));
             }
-            var stm = Simplify(prev_bls,
+            return Simplify(prev_bls,
                 LeftExpr.FinalOptimize(nvn, svn, ovn),
                 RightExpr.FinalOptimize(nvn, svn, ovn),
                 CalledBlock1.FinalOptimize(scr, nvn, svn, ovn),
                 CalledBlock2.FinalOptimize(scr, nvn, svn, ovn)
                 );
-            return stm;
         }
 
         public override IEnumerable<OptExprWrapper> GetAllExprs()
@@ -239,13 +231,12 @@ namespace StmParser
 
         public override string ToString()
         {
-            var st = this;
             var res = "";
             var sb = new StringBuilder();
             sb.Append("JumpIf ");
             sb.Append(LeftExpr.ToString());
             sb.Append(" ");
-            sb.Append(st.GetComprStr());
+            sb.Append(GetComprStr());
             sb.Append(" ");
             sb.Append(RightExpr.ToString());
             sb.Append(" ");
