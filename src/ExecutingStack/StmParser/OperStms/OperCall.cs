@@ -174,15 +174,15 @@ namespace StmParser
 
         public static OperStmBase Load(BinaryReader br, StmBlock[] bls)
         {
-            var bl = new OperConstCall();
+            var st = new OperConstCall();
             int blId = br.ReadInt32();
             if (blId != -1)
             {
                 if ((uint)blId < bls.Length)
-                    bl.CalledBlock = bls[blId];
+                    st.CalledBlock = bls[blId];
                 else throw new InvalidStmBlIdException(blId, bls.Length);
             }
-            return bl;
+            return st;
         }
 
         #endregion

@@ -21,14 +21,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var st = (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1;
-            ec.SetVar(vname, st ? 1.0 : 0.0);
+            var toggled = (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var st = (ec.scr.SupprIO.ks[KeyCode] & 1) == 1;
-            ec.SetVar(vname, st ? 1.0 : 0.0);
+            var toggled = (ec.scr.SupprIO.ks[KeyCode] & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         #endregion

@@ -24,16 +24,16 @@ namespace StmParser
         {
             var key = StmBase.NumToInt(null, KeyCode.res);
             if (key < 1 || key > 254) throw new InvalidKeyCodeException(scr, key);
-            var st = (OperGetKeyTrigger.GetKeyState((byte)key) & 1) == 1;
-            ec.SetVar(vname, ((st) ? 1.0 : 0.0));
+            var toggled = (OperGetKeyTrigger.GetKeyState((byte)key) & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
             var key = StmBase.NumToInt(null, KeyCode.res);
             if (key < 1 || key > 254) throw new InvalidKeyCodeException(scr, key);
-            var st = (ec.scr.SupprIO.ks[key] & 1) == 1;
-            ec.SetVar(vname, ((st) ? 1.0 : 0.0));
+            var toggled = (ec.scr.SupprIO.ks[key] & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         public OperGetKeyTrigger(StmBlock bl, string[] par)

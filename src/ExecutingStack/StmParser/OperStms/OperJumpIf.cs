@@ -194,9 +194,9 @@ namespace StmParser
             var chr = br.ReadByte();
             switch (chr)
             {
-                case 0x01: st.compr = comprT.Equal; break;
-                case 0x02: st.compr = comprT.less; break;
-                case 0x03: st.compr = comprT.more; break;
+                case (byte)comprT.Equal: st.compr = comprT.Equal; break;
+                case (byte)comprT.less: st.compr = comprT.less; break;
+                case (byte)comprT.more: st.compr = comprT.more; break;
                 default: throw new InvalidComprTException(chr);
             }
             st.RightExpr = OptExprWrapper.Load(br);
