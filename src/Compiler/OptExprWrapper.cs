@@ -86,9 +86,6 @@ namespace ExprParser
 		
 		public OptExprWrapper Optimize(HashSet<string> gnvn, HashSet<string> gsvn)
 		{
-			var thisw = this as OptExprWrapper;
-			OptExprWrapper result;
-			
 			var expr = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			
 			if (n_vars_names.Any((vn) => gsvn.Contains(vn)))
@@ -199,12 +196,11 @@ namespace ExprParser
 			
 			expr = expr.Optimize(newthis_n_vars_names, newthis_s_vars_names, newthis_o_vars_names);
 			
-			var newthis = thisw.GetOptInst(expr, newNumChecks, newStrChecks);
+			var newthis = GetOptInst(expr, newNumChecks, newStrChecks);
 			
-			result = newthis;
-			if (result == this)
+			if (newthis == this)
 			{
-				return result;
+				return newthis;
 			}
 			newthis.NumChecks = newNumChecks;
 			newthis.StrChecks = newStrChecks;
@@ -220,8 +216,7 @@ namespace ExprParser
 		
 		public OptExprWrapper FinalOptimize(HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn)
 		{
-			var thisw = this as OptExprWrapper;
-			OptExprWrapper result;HashSet<string> resNumNames;
+			HashSet<string> resNumNames;
 			
 			var expr = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			
@@ -311,12 +306,11 @@ namespace ExprParser
 			
 			expr = expr.Optimize(newthis_n_vars_names, newthis_s_vars_names, newthis_o_vars_names);
 			
-			var newthis = thisw.GetOptInst(expr, newNumChecks, newStrChecks);
+			var newthis = GetOptInst(expr, newNumChecks, newStrChecks);
 			
-			result = newthis;
-			if (result == this)
+			if (newthis == this)
 			{
-				return result;
+				return newthis;
 			}
 			newthis.NumChecks = newNumChecks;
 			newthis.StrChecks = newStrChecks;
@@ -332,7 +326,7 @@ namespace ExprParser
 		
 		public void ReplaceVar(string vn, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
 		{
-			OptExprBase replacement = (oe.UnFixVarExprs(envn, esvn, eovn) as OptExprBase);
+			OptExprBase replacement = oe.UnFixVarExprs(envn, esvn, eovn) as OptExprBase;
 			
 			IOptExpr expr = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			
@@ -432,9 +426,7 @@ namespace ExprParser
 		
 		public void ReplaceVar(string vn, OptExprWrapper oe)
 		{
-			var thisw = this as OptExprWrapper;
-			
-			thisw.ReplaceVar(vn, oe.GetMain(), oe.n_vars_names, oe.s_vars_names, oe.o_vars_names);
+			ReplaceVar(vn, oe.GetMain(), oe.n_vars_names, oe.s_vars_names, oe.o_vars_names);
 		}
 		
 		public bool DoesUseVar(string vn)
@@ -448,7 +440,7 @@ namespace ExprParser
 		
 		public void ResetCalc()
 		{
-			MainCalcProc = (Delegate.Combine(GetMain().GetCalc().Cast<Delegate>().ToArray()) as System.Action) != null ? new CalcCallback((Delegate.Combine(GetMain().GetCalc().Cast<Delegate>().ToArray()) as System.Action).Invoke) : null;
+			MainCalcProc = Delegate.Combine(GetMain().GetCalc().Cast<Delegate>().ToArray()) is System.Action calc ? new CalcCallback(calc.Invoke) : null;
 		}
 		
 		protected internal void StartCalc(Dictionary<string, double> n_vars, Dictionary<string, string> s_vars)
@@ -535,9 +527,7 @@ namespace ExprParser
 		
 		public static OptExprWrapper FromExpr(Expr e, Func<OptExprBase, OptExprBase> conv)
 		{
-			var converter = new ExprParser_implementation______.OptConverter();
-			var result = converter.GetOptExprWrapper(e, conv);
-			return result;
+			return new ExprParser_implementation______.OptConverter().GetOptExprWrapper(e, conv);
 		}
 		
 		public void Save(System.IO.BinaryWriter bw)
