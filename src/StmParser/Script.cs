@@ -512,7 +512,7 @@ namespace StmParser {
 
 			bw.Write(Blocks.Count);
             
-			var grouped_bls = Blocks.Select(a=>{ var parts = a.Key.Split(new[] { '#' }, 2); return Tuple.Create(parts, a.Value); }).GroupBy(a=>{ var fname = ""; fname = a.Item1[0]; return fname; }, a=> { return Tuple.Create(a.Item1[1], a.Item2); }).ToList();
+			var grouped_bls = Blocks.Select(a=>{ var parts = a.Key.Split(new[] { '#' }, 2); return Tuple.Create(parts, a.Value); }).GroupBy(a => a.Item1[0], a => Tuple.Create(a.Item1[1], a.Item2)).ToList();
 
 			bw.Write(grouped_bls.Count);
 
@@ -647,15 +647,15 @@ namespace StmParser {
 			var res = "";
 
 			var str = new StringBuilder();
-			var grouped_bls = Blocks.Values.GroupBy(a=>{var fname = ""; fname = a.fname; return fname;});
+			var grouped_bls = Blocks.Values.GroupBy(a => a.fname);
 			foreach(var fname in grouped_bls) {
-				str.Append((" (file " + GetRelativePath(main_path, fname.Key) + ")"));
-				str.Append(("\n"));
+				str.Append(" (file " + GetRelativePath(main_path, fname.Key) + ")");
+				str.Append("\n");
 
 				foreach(var a in fname) {
-					str.Append((a.lbl));
+					str.Append(a.lbl);
 					str.Append("\n");
-					str.Append((a.ToString()));
+					str.Append(a.ToString());
 					str.Append("\n");
 				}
 			}
@@ -664,7 +664,7 @@ namespace StmParser {
 			return res;
 		}
 
-		#region Generated
+		#region Helpers
 		
 		protected internal Script() {
 			ResetState();
@@ -672,8 +672,7 @@ namespace StmParser {
 
 		protected internal static bool IsEqualPair(Tuple<string, string> a) {
 			bool res;
-			Tuple<string, string> pair = a;
-			res = pair.Item1 == pair.Item2;
+			res = a.Item1 == a.Item2;
 			return res;
 		}
 
@@ -688,128 +687,109 @@ namespace StmParser {
 
 		protected internal string GetBlockFileName(StmBlock a) {
 			string res = "";
-			StmBlock block = a;
-			res = block.fname;
+			res = a.fname;
 			return res;
 		}
 
 		internal string TrimLineIndent(string a) {
 			string res = "";
-			string line = a;
-			res = line.TrimStart("\t".ToCharArray());
+			res = a.TrimStart("\t".ToCharArray());
 			return res;
 		}
 
 		public bool IsBlockStartPos(StmBlock a) {
 			bool res;
-			StmBlock block = a;
-			res = block.StartPos;
+			res = a.StartPos;
 			return res;
 		}
 
 		public IEnumerable<StmBlockRef> GetBlockRefs(StmBlock a) {
 			IEnumerable<StmBlockRef> res;
-			StmBlock block = a;
-			res = block.GetAllFRefs();
+			res = a.GetAllFRefs();
 			return res;
 		}
 
 		public bool IsStaticRef(StmBlockRef a) {
 			bool res;
-			StmBlockRef r = a;
-			res = r is StaticStmBlockRef;
+			res = a is StaticStmBlockRef;
 			return res;
 		}
 
 		public bool IsBlockStart(StmBlock a) {
 			bool res;
-			StmBlock block = a;
-			res = block.StartPos;
+			res = a.StartPos;
 			return res;
 		}
 
 		public IEnumerable<StmBlockRef> GetBlockFRefs(StmBlock a) {
 			IEnumerable<StmBlockRef> res;
-			StmBlock block = a;
-			res = block.GetAllFRefs();
+			res = a.GetAllFRefs();
 			return res;
 		}
 
 		public bool IsDynamicRef(StmBlockRef a) {
 			bool res;
-			StmBlockRef r = a;
-			res = r is DynamicStmBlockRef;
+			res = a is DynamicStmBlockRef;
 			return res;
 		}
 
 		public bool AreStmsSame(StmBase a, StmBase b) {
 			bool res;
-			StmBase first = a;
-			StmBase second = b;
-			res = first.IsSame(second);
+			res = a.IsSame(b);
 			return res;
 		}
 
 		public bool Identity(bool a) {
 			bool res;
-			bool value = a;
-			res = value;
+			res = a;
 			return res;
 		}
 
 		public StaticStmBlockRef AsStaticRef(StmBlockRef a) {
 			StaticStmBlockRef res;
-			StmBlockRef r = a;
-			res = r as StaticStmBlockRef;
+			res = a as StaticStmBlockRef;
 			return res;
 		}
 
 		public bool IsNotNullStaticRef(StaticStmBlockRef a) {
 			bool res;
-			StaticStmBlockRef r = a;
-			res = r != null;
+			res = a != null;
 			return res;
 		}
 
 		public StmBlock GetStaticRefBlock(StaticStmBlockRef a) {
 			StmBlock res;
-			StaticStmBlockRef r = a;
-			res = r.bl;
+			res = a.bl;
 			return res;
 		}
 
 		public bool HasDynamicRef(StmBlock a) {
 			bool res;
-			StmBlock block = a;
-			res = block.GetAllFRefs().Any(a_ => a_ is DynamicStmBlockRef);
+			res = a.GetAllFRefs().Any(r => r is DynamicStmBlockRef);
 			return res;
 		}
 
 		public bool IsWrapperPresent(ExprParser.OptExprWrapper a) {
 			bool res;
-			ExprParser.OptExprWrapper wrapper = a;
-			res = wrapper != null;
+			res = a != null;
 			return res;
 		}
 
 		public bool IsWrapperSet(ExprParser.OptExprWrapper a) {
 			bool res;
-			ExprParser.OptExprWrapper wrapper = a;
-			res = wrapper != null;
+			res = a != null;
 			return res;
 		}
 
 		public IEnumerable<StmBlockRef> GetBlockRefList(StmBlock a) {
 			IEnumerable<StmBlockRef> res;
-			StmBlock block = a;
-			res = block.GetAllFRefs();
+			res = a.GetAllFRefs();
 			return res;
 		}
 
 		public bool IsStaticBlockRef(StmBlockRef a) {
 			bool res;
-			StmBlockRef r = a;
-			res = r is StaticStmBlockRef;
+			res = a is StaticStmBlockRef;
 			return res;
 		}
 
