@@ -421,10 +421,10 @@ namespace StmParser {
 							todo[0].Item2.ReplaceVar(e.e.vname, e.e.e);
 							modified = true;
 						} else {
-							var _stm_ = todo[0];
+							var usage = todo[0];
 
-							var stms = _stm_.Item1.bl.stms;
-							var index = stms.IndexOf(_stm_.Item1);
+							var stms = usage.Item1.bl.stms;
+							var index = stms.IndexOf(usage.Item1);
 							var cur_index = stms.IndexOf(e.e);
 							if(cur_index != index - 1) {
 								stms.Insert(index, e.e);
@@ -625,21 +625,21 @@ namespace StmParser {
 		}
 
 		public static Script LoadNew(string virtual_path, Stream str, MiscData.ExecParams ep) {
-			var del_js = new Script();
-			del_js.settings = ep;
-			if(ep.SupprIO) del_js.SupprIO = new SuppressedIOData();
+			var res = new Script();
+			res.settings = ep;
+			if(ep.SupprIO) res.SupprIO = new SuppressedIOData();
 
-			del_js.read_start_lbl_name = virtual_path;
-			if(del_js.read_start_lbl_name.Contains("#")) del_js.main_path = del_js.read_start_lbl_name.Remove(del_js.read_start_lbl_name.IndexOf('#'));
-			else del_js.main_path = del_js.read_start_lbl_name;
-			del_js.main_path = Path.GetDirectoryName(del_js.main_path);
+			res.read_start_lbl_name = virtual_path;
+			if(res.read_start_lbl_name.Contains("#")) res.main_path = res.read_start_lbl_name.Remove(res.read_start_lbl_name.IndexOf('#'));
+			else res.main_path = res.read_start_lbl_name;
+			res.main_path = Path.GetDirectoryName(res.main_path);
 
 			var br = new BinaryReader(str);
 			br.ReadBoolean();
 
-			del_js.LoadContent(virtual_path, br);
+			res.LoadContent(virtual_path, br);
 
-			return del_js;
+			return res;
 		}
 
 		#endregion
