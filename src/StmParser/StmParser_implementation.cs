@@ -39,7 +39,7 @@ namespace StmParser_implementation______
                         prev_bls = prev_bls.ToList();
                         prev_bls.Add(_ref.bl);
                         foreach(var b in StmF.GetRefs())
-                        res = res && res && GCheckCanUnwrapJumpCall_If(prev_bls, b);
+                        res = res && GCheckCanUnwrapJumpCall_If(prev_bls, b);
                     }
                 }
             }
@@ -59,7 +59,7 @@ namespace StmParser_implementation______
 
             while (bl != null)
             {
-                var bl_cpy = new StmBlock {                    fname = bl.fname, lbl = bl.lbl, scr = bl.scr,                    next = bl.next};
+                var bl_cpy = new StmBlock { fname = bl.fname, lbl = bl.lbl, scr = bl.scr, next = bl.next };
 
                 //loop
                 var ind = bl_lst.IndexOf(bl);
@@ -112,7 +112,6 @@ namespace StmParser_implementation______
                 {
                     if (stm_lst[stm_lst.Count - 1] is OperConstCall cc)
                     {
-                        var last_cc = stm_lst[stm_lst.Count - 1];
                         stm_lst.RemoveLast();
 
                         ind_lst.Add(stm_lst.Count);
@@ -135,7 +134,7 @@ namespace StmParser_implementation______
 
                                     var st_ind_stm = ind_lst[ind - 1];
                                     stm_lst.RemoveRange(st_ind_stm, stm_lst.Count - st_ind_stm);
-                                    stm_lst.Add(last_cc);
+                                    stm_lst.Add(cc);
                                     ind_lst[ind - 1]++;
                                     org_bl.next = bl_cpy.next;
                                     return GBCResT.GBCR_found_loop;
