@@ -53,9 +53,9 @@ namespace StmParser_implementation______
         public static GBCResT GetBlockChain(StmBlock org_bl, StmBlock bl, List<StmBlock> bl_lst, List<StmBase> stm_lst, List<int> ind_lst , bool allow_final_opt)
         {
             var first_bl = bl;
-            var HaltCycles = new HashSet<string>();
-            var ArgTrk = new HashSet<string>();
-            var ExNames = new HashSet<string>();
+            var nvn = new HashSet<string>();
+            var svn = new HashSet<string>();
+            var ovn = new HashSet<string>();
 
             while (bl != null)
             {
@@ -95,16 +95,16 @@ namespace StmParser_implementation______
                         return GBCResT.GBCR_context_halt;
                     }
 
-                    var EO_o = allow_final_opt ?  stm.Copy(bl_cpy).FinalOptimize(bl_lst, HaltCycles, ArgTrk, ExNames) : stm.Copy(bl_cpy).Optimize(bl_lst, HaltCycles, ArgTrk);
+                    var opt_stm = allow_final_opt ?  stm.Copy(bl_cpy).FinalOptimize(bl_lst, nvn, svn, ovn) : stm.Copy(bl_cpy).Optimize(bl_lst, nvn, svn);
 
-                    if (EO_o is OperConstCall cc && (cc.CalledBlock == null))
-                        EO_o = null;
+                    if (opt_stm is OperConstCall cc && (cc.CalledBlock == null))
+                        opt_stm = null;
 
-                    if (EO_o != null)
+                    if (opt_stm != null)
                     {
 
-                        stm_lst.Add(EO_o);
-                        EO_o.bl = org_bl;
+                        stm_lst.Add(opt_stm);
+                        opt_stm.bl = org_bl;
                     }
                 }
 
